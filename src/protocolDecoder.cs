@@ -17,6 +17,7 @@ namespace ripProtocolDecoder
         string logMessage="";             // messages dropped off that need to be shown in the log
         string currentMessage = "";       // messages being composed
         string logFileName = "";
+        System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();  // keeps a character split across reads
         public bool requestSocketClose = false;
 
         Queue<string> messageQueue = new Queue<string>();
@@ -101,11 +102,17 @@ namespace ripProtocolDecoder
                 return "";
             }
 
+            // zero bytes means the peer has closed the connection, so drop it the same way
+            if (dataLength == 0)
+            {
+                sock = null;
+                return "";
+            }
+
             // The array is one char longer than the bytes. Trimming to charLen below removes the
             // unused tail.
             char[] chars = new char[dataLength + 1];  // intialise array of chars to place the decoded bytes into
 
-            System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
             int charLen = d.GetChars(Buffer, 0, dataLength, chars, 0);
 
             string newData = new string(chars);

@@ -117,6 +117,18 @@ namespace ripProtocolDecoder
             decoder.checkForNewMessage();
             decoder.sendMessageString("after");
             Assert.Equal("Sending {after}\r\n", decoder.getNewLogMessage());
+
+            // a peer that closes normally drops the socket too, so later checks leave the log file alone
+            Socket closing = new Socket(SocketType.Stream, ProtocolType.Tcp);
+            closing.Connect((IPEndPoint)listener.LocalEndpoint);
+            listener.AcceptSocket().Close();
+            protocolDecoder closed = new protocolDecoder(closing, logFileName);
+            Assert.True(closing.Poll(2000000, SelectMode.SelectRead));
+            File.Delete(logFileName);
+            closed.checkForNewMessage();
+            closed.checkForNewMessage();
+            Assert.False(File.Exists(logFileName));
+            closing.Close();
         }
     }
 }

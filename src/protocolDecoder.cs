@@ -153,14 +153,9 @@ namespace ripProtocolDecoder
 
             // The file is opened and closed on every write, so each entry is flushed before
             // returning.
-            StreamWriter sw = File.AppendText(logFileName);
-            try
+            using (StreamWriter sw = File.AppendText(logFileName))
             {
                 sw.Write(writtenMessage);
-            }
-            finally
-            {
-                if (sw != null) sw.Dispose();
             }
        
 

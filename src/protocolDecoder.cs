@@ -193,10 +193,10 @@ namespace ripProtocolDecoder
             if (requestSocketClose) return;
 
             // first wrap the outgoing message in { }
-            string restOfMessage = "{" + message + "}";
-            writeToLog("Sending "+restOfMessage + "\r\n");
+            string wrappedMessage = "{" + message + "}";
+            writeToLog("Sending "+wrappedMessage + "\r\n");
 
-            byte[] unicodeBytes = System.Text.Encoding.Unicode.GetBytes(restOfMessage);
+            byte[] unicodeBytes = System.Text.Encoding.Unicode.GetBytes(wrappedMessage);
             // Characters outside ASCII are replaced (normally by '?') before sending.
             byte[] asciiBytes = System.Text.Encoding.Convert(System.Text.Encoding.Unicode, System.Text.Encoding.ASCII, unicodeBytes);
 

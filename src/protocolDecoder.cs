@@ -17,7 +17,7 @@ namespace ripProtocolDecoder
         string logMessage="";             // messages dropped off that need to be shown in the log
         string currentMessage = "";       // messages being composed
         string logFileName = "";
-        System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();  // keeps a character split across reads
+        System.Text.Decoder utf8Decoder = System.Text.Encoding.UTF8.GetDecoder();  // keeps a character split across reads
         public bool requestSocketClose = false;
 
         Queue<string> messageQueue = new Queue<string>();
@@ -113,7 +113,7 @@ namespace ripProtocolDecoder
             // unused tail.
             char[] chars = new char[dataLength + 1];  // intialise array of chars to place the decoded bytes into
 
-            int charLen = d.GetChars(Buffer, 0, dataLength, chars, 0);
+            int charLen = utf8Decoder.GetChars(Buffer, 0, dataLength, chars, 0);
 
             string newData = new string(chars);
 
